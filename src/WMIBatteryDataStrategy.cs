@@ -4,7 +4,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Commons.HelperClasses;
     using Commons.Objects;
     using Commons.Utils;
     using DataClasses.Battery;

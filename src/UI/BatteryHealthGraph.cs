@@ -56,7 +56,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.UI
             verticalAxis.TicklineColor = OxyColors.LightGray;
 
             LineSeries batteryHealthLine = new LineSeries();
-            batteryHealthLine.Smooth = true;
+            batteryHealthLine.InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline;
             batteryHealthLine.MarkerType = MarkerType.Circle;
             batteryHealthLine.LineStyle = LineStyle.Automatic;
             batteryHealthLine.Color = OxyColor.Parse("#FF0000");
@@ -68,7 +68,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.UI
             }
 
             LineSeries predictionLine = new LineSeries();
-            predictionLine.Smooth = true;
+            predictionLine.InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline;
             predictionLine.MarkerType = MarkerType.None;
             predictionLine.LineStyle = LineStyle.Dash;
             predictionLine.Color = OxyColor.Parse("#0000FF");
