@@ -157,9 +157,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                         // -1 marks a RemainingCapacity that could not be read, which keeps the
                         // other fields of this instance.
                         batteryStatusDataObj.RemainingCapacity = -1;
-                        // This re-reads the same value. If that read throws, the outer catch
-                        // discards the whole list.
-                        LOG.Warn("Invalid value found for Battery Remaining Capacity : " + wmi_qBatteryStatus.ReadInt("RemainingCapacity"));
+                        LOG.Warn("Invalid value found for Battery Remaining Capacity : " + wmi_qBatteryStatus.ReadString("RemainingCapacity"));
                     }
 
                     batteryStatusDataObj.Voltage = wmi_qBatteryStatus.ReadInt("Voltage");

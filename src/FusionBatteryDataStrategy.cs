@@ -88,13 +88,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                             var serialNumber = batteryProperties.SerialNumber;
 #pragma warning restore CS0618
 
-                            if (!BatteryHelper.GetBatteryIsValid(serialNumber))
-                                continue;
-
-                            // If index 0 fails the call or has an invalid serial, batCount stays 1
-                            // and no other index is queried.
+                            // If index 0 fails the call, batCount stays 1 and no other index is
+                            // queried.
                             if (i==0)
                                 batCount = batteryVariables.BatteryCount;
+
+                            if (!BatteryHelper.GetBatteryIsValid(serialNumber))
+                                continue;
 
                             batDataCls.SerialNumber = serialNumber;
                             batDataCls.DesignCapacity = batteryProperties.DesignCapacity;

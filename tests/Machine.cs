@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using Newtonsoft.Json.Linq;
@@ -16,12 +17,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.Tests
     internal static class Machine
     {
         /// <summary>
+        /// The first firmware battery is made 100 days ago.
+        /// </summary>
+        internal static readonly DateTime Recent = DateTime.Today.AddDays(-100);
+
+        internal static readonly string RecentSerial = "00777 " + Recent.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
+
+        /// <summary>
         /// Two batteries in WMI (BAT0, BAT1) and in the firmware, a system serial of week 23 of
         /// 2021, born on 2021/03/01, and CASL with Battery.Info.Supported.
         /// </summary>
         internal static JObject Device()
         {
-            return JObject.Parse(@"{
+            JObject device = JObject.Parse(@"{
   'wmi': {
     'root\\cimv2': {
       'Win32_Battery': [ { 'Name': 'Internal', 'DesignCapacity': 0, 'DesignVoltage': 11550, 'Status': 'OK' } ],
@@ -43,11 +51,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.Tests
         { 'Name': 'Born On Date', 'Value': '2021/03/01' } ] } },
   'casl': { 'Battery.Info.Supported': true },
   'fusion': [
-    { 'SerialNumber': '00777 2025/06/10', 'DesignCapacity': 56000, 'FullChargeCapacity': 50000, 'RemainingCapacity': 40000,
+    { 'DesignCapacity': 56000, 'FullChargeCapacity': 50000, 'RemainingCapacity': 40000,
       'CycleCount': 80, 'Manufacturer': '3ABCDE', 'CTLabel': 'ABCDE12A33014X', 'WarrantyLength': 3, 'uiOverallTestResult': 0 },
     { 'SerialNumber': '00888 2020/06/15', 'DesignCapacity': 24000, 'FullChargeCapacity': 18000, 'RemainingCapacity': 9000,
       'CycleCount': 610, 'Manufacturer': 'SMP', 'CTLabel': 'FGHIJ34B20242Y', 'WarrantyLength': 1, 'uiOverallTestResult': 1 } ]
 }");
+            device["fusion"][0]["SerialNumber"] = RecentSerial;
+            return device;
         }
 
         /// <summary>

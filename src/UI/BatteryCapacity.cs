@@ -27,11 +27,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.UI
         /// </summary>
         public static int ParseDefaultBatteryCycles(string manufacturer)
         {
-            // The length test is on the trimmed value but Substring reads the untrimmed one, so
-            // leading spaces change the first character checked.
             if (manufacturer.Trim().Length == 6)
             {
-                if (manufacturer.Substring(0, 1).Equals("3") || manufacturer.Substring(0, 1).Equals("8"))
+                if (manufacturer.Trim().Substring(0, 1).Equals("3") || manufacturer.Trim().Substring(0, 1).Equals("8"))
                 {
                     return 1000;
                 }
