@@ -37,7 +37,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
     {
         public static void WriteEntryInEvents(string message, EventLogEntryType entryType, WindowsEventCodes eventCode, string source, EventLogEntryType errorEntryType)
         {
-            Console.Error.WriteLine($"{entryType} {source} {eventCode}: {message.Replace(Environment.NewLine, " ").Replace('\n', ' ')}");
+            Console.Error.WriteLine($"{entryType} {source} {eventCode}: {message.Replace('\r', ' ').Replace('\n', ' ')}");
         }
     }
 }
