@@ -108,8 +108,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                     break;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LOG.Warn("Error While Reading Win32_Battery data. " + e.Message);
                 batteryWin32Data = null;
             }
 
@@ -166,8 +167,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                     batteryStatusData.Add(batteryStatusDataObj);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LOG.Warn("Error While Reading Battery Status data. " + e.Message);
                 batteryStatusData = null;
             }
 

@@ -57,7 +57,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                     {
                         // GenerateBatteryResult must run first. It produces the report and sets
                         // _batteryTestVersion, which each entry copies.
-                        lstBatDataClass = GetBatteryData_CASL(BatteryHelper.GetBatteryWin32Data(), BatteryHelper.GetBatteryStatus());
+                        lstBatDataClass = GetBatteryData_CASL(BatteryHelper.GetBatteryWin32Data(), BatteryHelper.GetBatteryStatus() ?? new List<BatteryStatusData>());
                         if (lstBatDataClass == null || lstBatDataClass.Count == 0)
                         {
                             string message = string.Format("Battery data is not found from BatteryTest-XML.\n" + "Getting Battery data from WMI.");
@@ -82,6 +82,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                 {
                     // The report is removed even after a failure, so a later run never parses an
                     // old file. A failed delete is ignored.
+                    BatteryTestResultInfo.Refresh();
                     if (BatteryTestResultInfo.Exists)
                         BatteryTestResultInfo.Delete();
                 }
@@ -223,6 +224,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
         {
             var xml = new XmlDocument();
 
+            BatteryTestResultInfo.Refresh();
             if (BatteryTestResultInfo.Exists)
             {
                 var uri = BatteryTestResultInfo.FullName;
@@ -309,7 +311,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                 var t_start = DateTime.UtcNow;
 
                 // Start BatteryTest.exe in Process to genrate Battery.xml in temp folder
-                Process proc = Process.Start(new ProcessStartInfo
+                using (Process proc = Process.Start(new ProcessStartInfo
                 {
                     CreateNoWindow = true,
                     FileName = bt,
@@ -317,16 +319,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                     UseShellExecute = false,
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true
-                });
+                }))
+                {
+                    // Wait till BatteryTest.exe generates Battery xml result or 3min TimeOut
+                    if (!proc.WaitForExit(Convert.ToInt32(TimeSpan.FromMinutes(3).TotalMilliseconds)) || proc.ExitCode != 0)
+                        throw new Exception("BatteryTest didn't finish in able time.");
 
-                // Wait till BatteryTest.exe generates Battery xml result or 3min TimeOut
-                if (!proc.WaitForExit(Convert.ToInt32(TimeSpan.FromMinutes(3).TotalMilliseconds)) || proc.ExitCode != 0)
-                    throw new Exception("BatteryTest didn't finish in able time.");
+                    // Get BatteryTest.exe execution exit code, 0 = Success, else Failure
+                    batteryTestExitCode = proc.ExitCode;
 
-                // Get BatteryTest.exe execution exit code, 0 = Success, else Failure
-                batteryTestExitCode = proc.ExitCode;
-
-                LOG.InfoFormat("BatteryTest finished with result {0} in {1}ms", proc.ExitCode, (DateTime.UtcNow - t_start).TotalMilliseconds);
+                    LOG.InfoFormat("BatteryTest finished with result {0} in {1}ms", proc.ExitCode, (DateTime.UtcNow - t_start).TotalMilliseconds);
+                }
             }
             catch (Exception ex)
             {

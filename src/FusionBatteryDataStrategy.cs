@@ -38,7 +38,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
             List<BatteryDataClass> lstBatDataClass = null;
             try
             {
-                lstBatDataClass = GetBatteryData_FUSION(BatteryHelper.GetBatteryWin32Data(), BatteryHelper.GetBatteryStatus());
+                lstBatDataClass = GetBatteryData_FUSION(BatteryHelper.GetBatteryWin32Data(), BatteryHelper.GetBatteryStatus() ?? new List<BatteryStatusData>());
                 if (lstBatDataClass == null || lstBatDataClass.Count == 0)
                 {
                     string message = string.Format("Battery data is not found from Fusion service.\n" + "Getting Battery data from CASL(Batterytest.exe).");

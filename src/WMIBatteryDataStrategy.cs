@@ -31,7 +31,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                 // Win32_Battery and the battery status are read before the ROOT\WMI queries; any
                 // exception thrown by either helper call makes the whole result null rather than
                 // an empty list.
-                return GetBatteryData_WMI(BatteryHelper.GetBatteryWin32Data(), BatteryHelper.GetBatteryStatus());
+                return GetBatteryData_WMI(BatteryHelper.GetBatteryWin32Data(), BatteryHelper.GetBatteryStatus() ?? new List<BatteryStatusData>());
             }
             catch (Exception)
             {
@@ -258,8 +258,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
             BatteryDataClass data = null;
             try
             {
-                List<BatteryFullChargedCapacityData> batteryFullChargeCapacity = GetBatteryFullChargeCapacity();
-                List<BatteryCycleCountData> batteryCyclecount = GetBatteryCycleCount();
+                List<BatteryFullChargedCapacityData> batteryFullChargeCapacity = GetBatteryFullChargeCapacity() ?? new List<BatteryFullChargedCapacityData>();
+                List<BatteryCycleCountData> batteryCyclecount = GetBatteryCycleCount() ?? new List<BatteryCycleCountData>();
                 List<BatteryStaticData> batteryStaticData = GetBatteryStaticData();
 
                 // A null static-data list, whether from a failed query or a null query object,
@@ -295,9 +295,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                     // zero.
                     data.DesignCapacity = batteryWin32Data.DesignCapacity == 0 ? batteryStaticData.Where(x => x.InstanceName.Equals(item.InstanceName))
                      .Select(x => x.DesignedCapacity).FirstOrDefault() : batteryWin32Data.DesignCapacity;
-                    // A missing match yields 0 for the capacity, rate and count fields; a null
-                    // list from a failed query throws here and ends the loop, keeping the records
-                    // already added.
+                    // A missing match, or a failed query, yields 0 for the capacity, rate and
+                    // count fields.
                     data.FullChargeCapacity = batteryFullChargeCapacity.Where(x => x.InstanceName.Equals(item.InstanceName))
                      .Select(x => x.FullChargedCapacity)
                      .FirstOrDefault();

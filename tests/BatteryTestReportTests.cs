@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Xml;
 using IXVEVO.TouchpointAnalyticsClient.DataClasses.Battery;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -18,36 +17,42 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.Tests
 </results>";
 
         /// <summary>
-        /// Reads the given report; BatteryTest itself runs as the strategy runs it.
+        /// Begins behind the signature check: BatteryTest is taken to have run, exited with 0 and
+        /// written the given report, or none, where the tool writes it.
         /// </summary>
-        private class ReportStrategy : CASLBatteryDataStrategy
+        private class RanToolStrategy : CASLBatteryDataStrategy
         {
+            internal static readonly string ReportPath = $"{Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)}\\MellaDor\\IXVEVO Support Framework\\Resources\\Temp\\Battery.xml";
+
             private readonly string _report;
 
-            public ReportStrategy(string report, string providerDataSourceFolder = null) : base(new BatteryHelper(), providerDataSourceFolder)
+            /// <summary>
+            /// On Windows the report path names one file. Mono keeps its backslashes in a file
+            /// name, while the XmlReader that reads the report takes them as separators: a link
+            /// makes the two names one file.
+            /// </summary>
+            static RanToolStrategy()
+            {
+                if (Path.DirectorySeparatorChar == '/')
+                {
+                    string readPath = new Uri(ReportPath).LocalPath;
+                    Directory.CreateDirectory(Path.GetDirectoryName(readPath));
+                    Process.Start("ln", $"-sf \"{ReportPath}\" \"{readPath}\"").WaitForExit();
+                }
+            }
+
+            public RanToolStrategy(string report) : base(new BatteryHelper(), null)
             {
                 _report = report;
             }
 
-            protected override XmlDocument GetXmlResult()
-            {
-                var xml = new XmlDocument();
-                xml.LoadXml(_report);
-                return xml;
-            }
-        }
-
-        /// <summary>
-        /// Begins behind the signature check: BatteryTest is taken to have run and exited with 0.
-        /// </summary>
-        private class RanToolStrategy : ReportStrategy
-        {
-            public RanToolStrategy(string report) : base(report)
-            {
-            }
-
             protected override int GenerateBatteryResult()
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(ReportPath));
+                if (_report == null)
+                    File.Delete(ReportPath);
+                else
+                    File.WriteAllText(ReportPath, _report);
                 return 0;
             }
         }
@@ -56,7 +61,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.Tests
         public void Report_GivesTheInstalledBatteriesWithTheReportsValues()
         {
             Machine.Use(Machine.Device());
+            // A run that wrote no report must not keep a later report from being read.
+            Assert.Empty(new RanToolStrategy(null).GetBatteryData());
             BatteryDataClass battery = Assert.Single(new RanToolStrategy(Report).GetBatteryData());
+            Assert.False(File.Exists(RanToolStrategy.ReportPath));
 
             Assert.Equal(new object[] { "00777 2025/06/10", 56000, 50000, 40000, 80, "3ABCDE", "ABCDE", 2, 2, "primary", 0, "Enabled - Activated", null },
                 new object[] { battery.SerialNumber, battery.DesignCapacity, battery.FullChargeCapacity, battery.RemainingCapacity, battery.CycleCount, battery.Manufacturer, battery.CTAssembly, battery.SystemSupported, battery.InstalledCount, battery.BatteryInstance, battery.TestResult, battery.AdapBattOptimizer, battery.TestVersion });
@@ -97,7 +105,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.Tests
             File.WriteAllText(tool, "#!/bin/sh\nexit 0\n");
             Process.Start("chmod", "+x " + tool).WaitForExit();
 
-            Assert.Null(new ReportStrategy(Report, folder).GetBatteryData());
+            Assert.Null(new CASLBatteryDataStrategy(new BatteryHelper(), folder).GetBatteryData());
         }
     }
 }

@@ -28,12 +28,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.UI
             if (dataSource != null && dataSource.Count > 0)
             {
                 BatteryCapacity entry = new BatteryCapacity();
-                foreach (var battery in dataSource)
+                foreach (var battery in dataSource.Where(battery => battery.Instance == batteryIndex + 1))
                 {
                     entry = new BatteryCapacity();
                     // Integer division truncates, e.g. 4200 * 100 / 5000 = 84. A DesignCapacity of
-                    // 0 throws DivideByZeroException.
-                    entry.Percentage = battery.RemainingCapacity * 100 / battery.DesignCapacity;
+                    // 0 gives 0.
+                    entry.Percentage = battery.DesignCapacity == 0 ? 0 : battery.RemainingCapacity * 100 / battery.DesignCapacity;
                     entry.Time = 5;
                     entry.TimePeriod = "months";
                     entry.CycleCount = battery.CycleCount;
@@ -43,8 +43,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.UI
                     entries.Add(entry);
                 }
 
-                // The last entry in data-source order feeds the capacity bar and the graph's end
-                // marker.
+                // The selected battery's last entry in data-source order feeds the capacity bar and
+                // the graph's end marker.
                 _batteryCapacity = entry;
             }
 
