@@ -194,7 +194,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                         batDataCls.WarrStatus = BatteryWarrantyStatus.InWarranty(wty, batDataCls.SerialNumber, out expiryDate);
                         batDataCls.WarDate = expiryDate;
                         // This value comes from the report's v i=20 node, not from a WMI query.
-                        batDataCls.AdapBattOptimizer = GetWMIQuery_ABO(result, "v[@i=20]");
+                        batDataCls.AdapBattOptimizer = GetABOFromReport(result, "v[@i=20]");
                         batDataCls.BatteryCare = BatteryHelper.GetWMIQuery_BatteryCareFunction();
                         lstBatDCls.Add(batDataCls);
                     }
@@ -371,9 +371,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
             }
             else if (!string.IsNullOrEmpty(serialNumber))
             {
-                foreach (var insb in _invalidBatterySerialNo ?? Enumerable.Empty<string>())
+                foreach (var invalidSerialNumber in _invalidBatterySerialNo ?? Enumerable.Empty<string>())
                 {
-                    if (!string.IsNullOrEmpty(insb) && insb.Trim() == serialNumber)
+                    if (!string.IsNullOrEmpty(invalidSerialNumber) && invalidSerialNumber.Trim() == serialNumber)
                     {
                         isvalid = false;
                         LOG.Info("Battery SerialNo : '" + serialNumber + "' found as a invalid. Stop collecting data for SerialNo : '" + serialNumber + "'.");
@@ -389,27 +389,27 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
         /// "A/B" becomes "A - B". A missing node gives null, Contains then throws, and the catch
         /// returns an empty string.
         /// </summary>
-        protected virtual string GetWMIQuery_ABO(XmlElement node, string xpath)
+        protected virtual string GetABOFromReport(XmlElement node, string xpath)
         {
-            string _aboStatus = string.Empty;
-            _aboStatus = SelectStr(node, xpath);
+            string aboStatus = string.Empty;
+            aboStatus = SelectStr(node, xpath);
             try
             {
-                if (_aboStatus.Contains("/"))
+                if (aboStatus.Contains("/"))
                 {
-                    _aboStatus = _aboStatus.Replace("/", " - ");
+                    aboStatus = aboStatus.Replace("/", " - ");
                 }
-                LOG.Info("Adaptive Battery Optimizer field value is :" + _aboStatus);
+                LOG.Info("Adaptive Battery Optimizer field value is :" + aboStatus);
             }
             catch (Exception ex)
             {
                 string message = ex.Message;
-                _aboStatus = string.Empty;
+                aboStatus = string.Empty;
                 EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.ADAPTIVE_BATT_OPTIMIZER_NOT_SUPPORTED, ProviderName, EventLogEntryType.Error);
                 LOG.Error("Exception querying WMI Namespace: {ROOT\\IXVEVO\\InstrumentedBIOS} for non-IXVEVO devices for Adaptive Battery Optimizer");
                 LOG.Error(message);
             }
-            return _aboStatus;
+            return aboStatus;
         }
         /// <summary>
         /// True only when the config exists and the key holds true. A missing config or key means

@@ -139,9 +139,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                             batDataCls.WarDate = expiryDate;
                             // "Not Supported" stays unless the helper overwrites it through the
                             // ref.
-                            string _aboStatus = "Not Supported";
-                            BatteryHelper.GetWMIQuery_ABOfromWMI(ref _aboStatus);
-                            batDataCls.AdapBattOptimizer = _aboStatus;
+                            string aboStatus = "Not Supported";
+                            BatteryHelper.GetWMIQuery_ABOfromWMI(ref aboStatus);
+                            batDataCls.AdapBattOptimizer = aboStatus;
                             batDataCls.BatteryCare = BatteryHelper.GetWMIQuery_BatteryCareFunction();
                             lstBatDCls.Add(batDataCls);
                         }

@@ -100,9 +100,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.UI
             batteryHealthMarker.Stroke = OxyColors.Red;
             batteryHealthMarker.StrokeThickness = 1;
 
-            int maximumVisiblePercentage = 1;
+            int horizontalZoom = 1;
             // Shows cycles 1 to 541, so the 1450 end point of the long projection lies off-screen.
-            horizontalAxis.Zoom(maximumVisiblePercentage, maximumVisiblePercentage + 540);
+            horizontalAxis.Zoom(horizontalZoom, horizontalZoom + 540);
 
             int verticalZoom = 5;
             // Shows 5% to 115%, leaving headroom above the 100% start point.
