@@ -1,5 +1,3 @@
-using IXVEVO.TouchpointAnalyticsClient.Providers.Battery;
-
 namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
 {
     /// <summary>

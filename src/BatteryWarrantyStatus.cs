@@ -5,7 +5,6 @@ using System.Management;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
-using IXVEVO.TouchpointAnalyticsClient.Providers.Battery;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
 using System.Diagnostics;
 
@@ -147,7 +146,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
             DateTime today;
             int systemAgeInDay = 0;
             DateTime? systemBornDate = SystemUtils.ReadBornOnDate();
-            DateTime bornOnDate = systemBornDate ?? new System.DateTime();
+            DateTime bornOnDate = systemBornDate ?? new DateTime();
 
             try
             {
@@ -304,8 +303,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
         {
             get
             {
-                DateTime? systemManufacturingDate = TimeUtils.DecodeManufactureDateTimeFromSerialNumber(GetIdentifyingNumber()); ;
-                return systemManufacturingDate;
+                return TimeUtils.DecodeManufactureDateTimeFromSerialNumber(GetIdentifyingNumber());
             }
         }
 
@@ -316,9 +314,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                 return null;
             }
 
-            DateTime? batManDate = TimeUtils.DecodeBatteryManufactureDateTimeFromSerialNumber(batterySerialNumber);
-
-            return batManDate;
+            return TimeUtils.DecodeBatteryManufactureDateTimeFromSerialNumber(batterySerialNumber);
 
         }
 

@@ -60,7 +60,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                         lstBatDataClass = GetBatteryData_CASL(BatteryHelper.GetBatteryWin32Data(), BatteryHelper.GetBatteryStatus() ?? new List<BatteryStatusData>());
                         if (lstBatDataClass == null || lstBatDataClass.Count == 0)
                         {
-                            string message = string.Format("Battery data is not found from BatteryTest-XML.\n" + "Getting Battery data from WMI.");
+                            string message = "Battery data is not found from BatteryTest-XML.\n" + "Getting Battery data from WMI.";
                             EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.FAIL, ProviderName, EventLogEntryType.Error);
                             LOG.Error(message);
                         }
@@ -220,7 +220,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
         /// Returns an empty document, not null, when the report file does not exist. DTDs are
         /// prohibited, so a report containing a DOCTYPE throws XmlException.
         /// </summary>
-        protected virtual System.Xml.XmlDocument GetXmlResult()
+        protected virtual XmlDocument GetXmlResult()
         {
             var xml = new XmlDocument();
 
@@ -229,7 +229,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
             {
                 var uri = BatteryTestResultInfo.FullName;
                 var xrs = new XmlReaderSettings {DtdProcessing = DtdProcessing.Prohibit};
-                using (var xr = System.Xml.XmlReader.Create(uri, xrs))
+                using (var xr = XmlReader.Create(uri, xrs))
                 {
                     xml.Load(xr);
                 }
@@ -280,7 +280,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
 
                 // Get BatteryTest.exe product version.
                 FileInfo btInfo = new FileInfo(bt);
-                if (btInfo != null && !btInfo.Exists)
+                if (!btInfo.Exists)
                     throw new Exception("BatteryTest.exe Not Found.");
 
                 _batteryTestVersion = GetBatteryTestVersion(bt);
@@ -342,7 +342,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
 
         protected virtual string GetBatteryTestVersion(string batteryTestPath)
         {
-            return System.Diagnostics.FileVersionInfo.GetVersionInfo(batteryTestPath).ProductVersion;
+            return FileVersionInfo.GetVersionInfo(batteryTestPath).ProductVersion;
         }
 
         /// <summary>
@@ -391,8 +391,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
         /// </summary>
         protected virtual string GetABOFromReport(XmlElement node, string xpath)
         {
-            string aboStatus = string.Empty;
-            aboStatus = SelectStr(node, xpath);
+            string aboStatus = SelectStr(node, xpath);
             try
             {
                 if (aboStatus.Contains("/"))
@@ -427,7 +426,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                     var dontCheckValue = taConfig.ReadBool("tools.batteryTest.ignoreCaslCheck");
                     if (dontCheckValue.HasValue)
                     {
-                        dontCheck = Convert.ToBoolean(dontCheckValue);
+                        dontCheck = dontCheckValue.Value;
                     }
                 }
 

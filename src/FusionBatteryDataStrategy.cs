@@ -41,7 +41,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                 lstBatDataClass = GetBatteryData_FUSION(BatteryHelper.GetBatteryWin32Data(), BatteryHelper.GetBatteryStatus() ?? new List<BatteryStatusData>());
                 if (lstBatDataClass == null || lstBatDataClass.Count == 0)
                 {
-                    string message = string.Format("Battery data is not found from Fusion service.\n" + "Getting Battery data from CASL(Batterytest.exe).");
+                    string message = "Battery data is not found from Fusion service.\n" + "Getting Battery data from CASL(Batterytest.exe).";
                     EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.FAIL, ProviderName, EventLogEntryType.Error);
                     LOG.Error(message);
                 }
@@ -171,13 +171,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                 string fullPath = "Unknown";
                 try
                 {
-                    fullPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+                    fullPath = Process.GetCurrentProcess().MainModule.FileName;
                 }
                 catch
                 {
                     // mode is x86 on x64: Process.MainModule will be null if target is not accessible
                     // see http://stackoverflow.com/q/3346962/402589
-                    var id = System.Diagnostics.Process.GetCurrentProcess().Id;
+                    var id = Process.GetCurrentProcess().Id;
                     // The query is filtered on this process id. If several rows came back, the
                     // last one would win.
                     var query = "SELECT ExecutablePath, ProcessID FROM Win32_Process WHERE ProcessID = " + id;
