@@ -2,7 +2,6 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 using System.Management;
 
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
@@ -50,9 +49,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                 isValid = false;
                 LOG.Info("No Battery SerialNo Found.");
             }
-            else if (!string.IsNullOrEmpty(serialNumber))
+            else
             {
-                foreach (string sn in _invalidBatterySerialNo ?? Enumerable.Empty<string>())
+                foreach (string sn in _invalidBatterySerialNo)
                 {
                     // Each configured entry is trimmed before comparing, but the incoming serial
                     // number is not, and the match is case-sensitive.

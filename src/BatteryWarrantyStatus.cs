@@ -14,6 +14,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(BatteryWarrantyStatus));
 
+        // 36135 is the sentinel both age calculations return when they fail, so ages equal
+        // to it are excluded from the date-based branches.
+        private const int ERROR_DAY = 36135; // ~100year 
+
         /// <summary>
         /// Returns "InWarranty", "OutofWarranty", or "NA" when an error occurs. warDate is set only
         /// in the first two branches; every other path leaves it null.
@@ -44,10 +48,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
 
                 int systemAge = SystemAge;
                 LOG.Debug("systemAge : " + systemAge.ToString());
-
-                // 36135 is the sentinel both age calculations return when they fail, so ages equal
-                // to it are excluded from the date-based branches.
-                int ERROR_DAY = 36135; // ~100year 
 
                 // A battery built after the system is dated from its own manufacture date. For
                 // example, with a 365-day warranty and a battery age of 400 days, the result is
@@ -163,7 +163,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                 string message = "Error While Getting System-Age in Day(s).";
                 EventLogUtils.WriteEntryInEvents($"{message} {e.Message}", EventLogEntryType.Information, WindowsEventCodes.seBatteryProvider_GetSystemAgeError, BatteryProvider.ProviderName, EventLogEntryType.Error);
                 LOG.Info(message);
-                systemAgeInDay = 36135;
+                systemAgeInDay = ERROR_DAY;
             }
 
             return systemAgeInDay;
@@ -200,7 +200,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                     string message = "Error While Setting System-Age in Day(s).";
                     LOG.Info(message);
                     EventLogUtils.WriteEntryInEvents($"{message} {e.Message}", EventLogEntryType.Information, WindowsEventCodes.seBatteryProvider_GetSystemAgeError, BatteryProvider.ProviderName, EventLogEntryType.Error);
-                    systemAgeInDay = 36135;
+                    systemAgeInDay = ERROR_DAY;
                 }
 
                 return systemAgeInDay;

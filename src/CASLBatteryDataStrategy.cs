@@ -369,9 +369,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery
                 isvalid = false;
                 LOG.Info("No Battery SerialNo Found.");
             }
-            else if (!string.IsNullOrEmpty(serialNumber))
+            else
             {
-                foreach (var invalidSerialNumber in _invalidBatterySerialNo ?? Enumerable.Empty<string>())
+                foreach (var invalidSerialNumber in _invalidBatterySerialNo)
                 {
                     if (!string.IsNullOrEmpty(invalidSerialNumber) && invalidSerialNumber.Trim() == serialNumber)
                     {

@@ -47,7 +47,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Battery.UI
             verticalAxis.MinorGridlineStyle = LineStyle.None;
             verticalAxis.TickStyle = TickStyle.None;
             verticalAxis.MajorStep = 25;
-            verticalAxis.TickStyle = TickStyle.None;
             verticalAxis.AxisTickToLabelDistance = 8;
             verticalAxis.Font = "IXVEVO Simplified";
             verticalAxis.FontSize = 10.5;
